@@ -48,13 +48,13 @@ namespace SyncExcel.Core
         {
             defaultLogFile = Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + @"\" + defaultLogFile;
             INSTALLATION_PATH = AppDomain.CurrentDomain.BaseDirectory;
-            ConfigFile = INSTALLATION_PATH + "\\syncexcel.config";
-            ExcelFile = INSTALLATION_PATH + "\\excelfiles.config";
+            ConfigFile = Path.Combine(INSTALLATION_PATH, "syncexcel.config");
+            ExcelFile = Path.Combine(INSTALLATION_PATH, "excelfiles.config");
 
             OpenFile(ConfigFile, true);
             OpenFile(ExcelFile, false);
 
-            logger = new Logger(INSTALLATION_PATH + @"\logs" + @"\", DELETE_OLDER_THAN_DAYS, VERSION, LOGGER_LEVEL);
+            logger = new Logger(Path.Combine(INSTALLATION_PATH, "logs") + Path.DirectorySeparatorChar, DELETE_OLDER_THAN_DAYS, VERSION, LOGGER_LEVEL);
 
             logger.Log("DEBUG", "ConfigManager initialized successfully");
         }

@@ -25,8 +25,8 @@ namespace SyncExcel.Core
             int ElementObjId = modelElement.ObjectID;
             string ZipFileName = ModuleName + "Logs.zip";
 
-            var startPath = cm.INSTALLATION_PATH + @"\logs";
-            var zipPath = cm.INSTALLATION_PATH +  @"\tmp\" + ZipFileName;
+            var startPath = Path.Combine(cm.INSTALLATION_PATH, "logs");
+            var zipPath = Path.Combine(cm.INSTALLATION_PATH, "tmp", ZipFileName);
 
             var binContent = BitConverter.ToString(ZipPreparationDB(startPath, zipPath)).Replace("-", "");
 

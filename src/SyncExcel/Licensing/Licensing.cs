@@ -22,7 +22,7 @@ namespace SyncExcel.Licensing
         public void ValidateLicense()
         {
             cm.logger.Log("DEBUG", "start ValidateLicense", 0);
-            var path = string.Concat(cm.INSTALLATION_PATH, @"\EXCELSYNC.key");
+            var path = Path.Combine(cm.INSTALLATION_PATH, "EXCELSYNC.key");
             var fileContent = StringCipher.Decrypt(cm.OpenFileOneLine(path), "<LICENSE_PASSPHRASE>");
 
             //clientVersion1

@@ -14,9 +14,9 @@ namespace SyncExcel
         private System.ComponentModel.IContainer components = null;
         private ServiceProcessInstaller syncExcelServiceProcessInstaller1;
         private ServiceInstaller syncExcelServiceInstaller1;
-        readonly string connectionName = @"\excelfiles.config";
-        readonly string configName = @"\syncexcel.config";
-        readonly string keyName = @"\EXCELSYNC.key";
+        readonly string connectionName = Path.DirectorySeparatorChar + "excelfiles.config";
+        readonly string configName = Path.DirectorySeparatorChar + "syncexcel.config";
+        readonly string keyName = Path.DirectorySeparatorChar + "EXCELSYNC.key";
         readonly string exeName = @"SynExcel.exe";
         public ProjectInstaller()
         {
@@ -117,16 +117,16 @@ namespace SyncExcel
         private string InstallationPath()
         {
             var assemblyPath = Context.Parameters["assemblyPath"];
-            return assemblyPath.Substring(0, assemblyPath.LastIndexOf('\\'));
+            return Path.GetDirectoryName(assemblyPath);
         }
         private string InstallationRootPath()
         {
             var assemblyPath = InstallationPath();
-            return assemblyPath.Substring(0, assemblyPath.LastIndexOf('\\'));
+            return Path.GetDirectoryName(assemblyPath);
         }
         private void CreateFolder(string folderName)
         {
-            var folderPath = InstallationPath() + @"\" + folderName;
+            var folderPath = Path.Combine(InstallationPath(), folderName);
 
             //create the folder if it does not exist yet
             if (!Directory.Exists(folderPath))
