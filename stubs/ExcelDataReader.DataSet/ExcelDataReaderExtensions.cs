@@ -31,7 +31,8 @@ namespace ExcelDataReader
                 while (reader.Read())
                 {
                     var values = new object[reader.FieldCount];
-                    reader.GetValues(values);
+                    for (int i = 0; i < values.Length; i++)
+                        values[i] = reader.GetValue(i);
                     for (int i = table.Columns.Count; i < values.Length; i++)
                     {
                         var name = useHeaderRow ? Convert.ToString(values[i]) : null;
