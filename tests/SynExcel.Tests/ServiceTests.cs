@@ -33,6 +33,13 @@ namespace SynExcel.Tests
         }
 
         [Fact]
+        public void TheDefaultSettingsAreResources()
+        {
+            Assert.Equal(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "syncexcel.config")), Properties.Resources.syncexcel);
+            Assert.Equal(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "excelfiles.config")), Properties.Resources.excelfiles);
+        }
+
+        [Fact]
         public void LoggerWritesOnlyTheLinesOfItsLevel()
         {
             var folder = NewFolder() + Path.DirectorySeparatorChar;
