@@ -24,7 +24,7 @@ namespace SynExcel.Tests
         internal RabbitManager rbMQ;
         internal ExcelManager em;
         internal SyncExcel.Core.SyncExcel sE;
-        internal readonly string folder = Path.Combine(Path.GetTempPath(), "synexcel-" + Guid.NewGuid().ToString("N"));
+        internal readonly string folder = NewFolder();
         private readonly IConnection connection;
         private readonly IModel channel;
 
@@ -32,7 +32,6 @@ namespace SynExcel.Tests
         {
             Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs"));
             Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tmp"));
-            Directory.CreateDirectory(folder);
             cm = new ConfigManager();
             rbMQ = new RabbitManager(cm);
             em = new ExcelManager(cm);
@@ -42,6 +41,13 @@ namespace SynExcel.Tests
             channel = connection.CreateModel();
             Purge(cm.MQ_SYNCEXCEL_QUEUE_NAME, cm.MQ_SYNCPROXY_QUEUE_NAME, cm.MQ_INTEGRATION_QUEUE_NAME, cm.MQ_LOGPULLER_QUEUE_NAME);
             sE.ReaderSyncConfiguration();
+        }
+
+        internal static string NewFolder()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "synexcel-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
         }
 
         internal static string TodaysLog() =>

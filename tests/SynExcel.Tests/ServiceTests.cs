@@ -9,13 +9,6 @@ namespace SynExcel.Tests
 {
     public class ServiceTests
     {
-        private static string NewFolder()
-        {
-            var folder = Path.Combine(Path.GetTempPath(), "synexcel-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
         [Fact]
         public void StartReadsTheShippedSettingsAndStopsAtTheLicenceWithoutAKey()
         {
@@ -42,7 +35,7 @@ namespace SynExcel.Tests
         [Fact]
         public void LoggerWritesOnlyTheLinesOfItsLevel()
         {
-            var folder = NewFolder() + Path.DirectorySeparatorChar;
+            var folder = Hub.NewFolder() + Path.DirectorySeparatorChar;
             var error = new Logger(folder, "30", "9", "ERROR");
             error.Log("INFO", "info to an error logger");
             error.Log("ERROR", "error to an error logger");
@@ -63,7 +56,7 @@ namespace SynExcel.Tests
         [Fact]
         public void DeleteOlderRemovesOnlyTheLogsPastTheDays()
         {
-            var folder = NewFolder() + Path.DirectorySeparatorChar;
+            var folder = Hub.NewFolder() + Path.DirectorySeparatorChar;
             var logger = new Logger(folder, "2", "9", "OFF");
             foreach (var days in new[] { 5, 1 })
             {
@@ -81,7 +74,7 @@ namespace SynExcel.Tests
         [Fact]
         public void InstallMovesTheSettingsInAndUninstallLeavesOnlyTheExe()
         {
-            var root = NewFolder();
+            var root = Hub.NewFolder();
             var app = Path.Combine(root, "SyncExcel");
             Directory.CreateDirectory(app);
             var exe = Path.Combine(app, "SynExcel.exe");
