@@ -1,7 +1,7 @@
 // Stand-in for installutil: Mono's installutil neither sets an installer's Context nor runs its
 // child installers, so their handlers never fire there. This does installutil's part and no more:
-// it creates each [RunInstaller(true)] installer of the assembly, sets its Context with
-// /assemblyPath and raises the events of installutil's run on each of its installers.
+// it creates each [RunInstaller(true)] installer of the assembly, sets its Context's assemblyPath
+// parameter and raises the events of installutil's run on each of its installers.
 // Usage: mono InstallUtil.exe [/u] path/to/SynExcel.exe
 using System;
 using System.ComponentModel;
