@@ -274,7 +274,7 @@ namespace SyncExcel.Core
                 }
             }
 
-            if ((dtRAfter <= timeNow && dtLastRead.Hour == timeNow.Hour) || (sLastReadAt == "" && dtRAfter.Hour == timeNow.Hour))
+            if ((dtRAfter <= timeNow && !string.IsNullOrEmpty(sLastReadAt) && dtLastRead <= timeNow) || (string.IsNullOrEmpty(sLastReadAt) && dtRAfter.Hour == timeNow.Hour))
             {
                 isValid = true;
             }
@@ -325,7 +325,7 @@ namespace SyncExcel.Core
                 headers = headers ?? "true";
                 string typeFile = null;
                 DataTable elementToSync = null;
-                var dir = File.Open(cm.EXCELFILES[keyPath], FileMode.Open, FileAccess.Read);
+                using var dir = File.Open(cm.EXCELFILES[keyPath], FileMode.Open, FileAccess.Read);
                 ExcelDataReader.IExcelDataReader excelReader = null;
 
                 if (dir.Name.Contains("csv"))
@@ -425,8 +425,9 @@ namespace SyncExcel.Core
                 if (elemento != null)
                 {
                     //agregar el tag "Last Sync"
-                    if (syncTimeStampTagValue != "")
+                    if (!string.IsNullOrEmpty(syncTimeStampTagValue))
                     {
+                        elemento.TagValues = elemento.TagValues ?? new List<Model.TagValue>();
                         var mytag = new Model.TagValue { Tag = syncTimeStampTagValue, Value = DateTime.Now.ToString(cm.DEFAULT_TIMESTAMP_FORMAT) };
                         elemento.TagValues.Add(mytag);
                     }
@@ -631,7 +632,7 @@ namespace SyncExcel.Core
                     }
 
                     //for values String convert separator in the excel response
-                    if (dataType == "String" && !string.IsNullOrEmpty(decimalSeparator) && !string.IsNullOrEmpty(dateFormat))
+                    if (dataType == "String" && !string.IsNullOrEmpty(decimalSeparator))
                     {
                         if (strResponse.Contains(decimalSeparator))
                         {
@@ -658,7 +659,7 @@ namespace SyncExcel.Core
                             //Date in String
                             if (strResponse != null)
                             {
-                                DateTime tempDate = DateTime.Parse(strResponse);
+                                DateTime tempDate = DateTime.ParseExact(strResponse, dateFormat, CultureInfo.InvariantCulture);
                                 if (storeInNotes == "True")
                                     tag.Notes = addPrefix + tempDate.ToString(dateFormatPort) + addSuffix;
                                 else
@@ -683,7 +684,7 @@ namespace SyncExcel.Core
                         {
                             if (strResponse != null)
                             {
-                                DateTime tempDate = DateTime.Parse(strResponse);
+                                DateTime tempDate = (dataType == "Unix timestamp") ? DateTimeOffset.FromUnixTimeSeconds(long.Parse(strResponse)).LocalDateTime : DateTime.Parse(strResponse);
 
                                 if (storeInNotes == "True")
                                     tag.Notes = addPrefix + tempDate.ToString(dateFormatPort) + addSuffix;
@@ -721,7 +722,7 @@ namespace SyncExcel.Core
                     tagValues.Add(tag);
                     elemento.TagValues = tagValues;
 
-                    if (int.Parse(hierarchicalLevel) > 0)
+                    if (!string.IsNullOrEmpty(hierarchicalLevel) && int.Parse(hierarchicalLevel) > 0)
                     {
                         tempUrl.Add(hierarchicalLevel, strResponse);
                     }

@@ -1,10 +1,12 @@
 using Newtonsoft.Json;
 using OfficeOpenXml;
+using SyncExcel;
 using SyncExcel.Model;
 using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -35,6 +37,12 @@ namespace SynExcel.Tests
             {
                 hub.cm.LICENSED = false;
             }
+            var minute = hub.cm.DELTA_TIMER_IN_MIN;
+            hub.cm.DELTA_TIMER_IN_MIN = null;
+            var service = new SyncExcelService();
+            typeof(SyncExcelService).GetField("cm", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(service, hub.cm);
+            var nextAsk = (double)typeof(SyncExcelService).GetMethod("TimeExec", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
+            hub.cm.DELTA_TIMER_IN_MIN = minute;
 
             var request = JsonConvert.DeserializeObject<SyncParameters>(hub.Read(hub.cm.MQ_SYNCPROXY_QUEUE_NAME, 1).Single());
             Thread.Sleep(300);
@@ -44,20 +52,23 @@ namespace SynExcel.Tests
             Assert.Equal(new[] { "Is active", "True", "Excel Sync", "SyncExcel" }, new[] { request.TagName, request.TagValue, request.Stereotype, request.ProductName });
             Assert.Equal(new[] { hub.cm.MQ_SYNCEXCEL_ROUTING_KEY, hub.cm.MQ_SYNCEXCEL_QUEUE_NAME }, new[] { request.RoutingKey, request.QueueName });
             Assert.Equal(new[] { "Column>Attribute", "Column>Tag Value" }, request.PortRules.Select(rule => rule.StereotypeSource + ">" + rule.StereotypeTarget));
+            Assert.Equal(TimeSpan.FromHours(1).TotalMilliseconds, nextAsk);
         }
 
         [Fact]
         public void SyncsEachRowOfACsvThenTellsWhenItWasRead()
         {
-            var csv = hub.WriteFile("parts.csv", "Name;Code;Price;Weight;Delivered;Region\nPump;P-1;$12.50;3,5;2024-03-01;North\nValve;V-2;$7.25;1,25;2024-04-15;South\n");
+            var csv = hub.WriteFile("parts.csv", "Name;Code;Price;Weight;Delivered;Region;Ordered;Stamp\nPump;P-1;$12.50;3,5;2024-03-01;North;05.03.2024;1709294400\nValve;V-2;$7.25;1,25;2024-04-15;South;06.03.2024;1709294400\n");
             var config = hub.Config(11, csv, "Sync timestamp tag=Last sync", "Stereotype=Part");
             config.AttributeConnections.Add(Hub.Column("A", "Name", "Element attribute=Name", "Is primary key=True", "Compare primary key with=LIKE", "Defines hierarchical folder at level=2"));
             config.AttributeConnections.Add(Hub.Column("B", "Alias", "Element attribute=Alias", "Prefix=ID-"));
             config.AttributeConnections.Add(Hub.Column("F", "Keywords", "Element attribute=Keywords", "Defines hierarchical folder at level=1"));
-            config.TagValueConnections.Add(Hub.Column("C", "Price", "Source Currency symbol=$", "Suffix= USD"));
-            config.TagValueConnections.Add(Hub.Column("D", "Weight", "Source Data type=String", "Source Decimal separator=,", "Source Date format=-", "Decimal separator=."));
+            config.TagValueConnections.Add(Hub.Column("C", "Price", "Source Currency symbol=$", "Suffix= USD", "Defines hierarchical folder at level="));
+            config.TagValueConnections.Add(Hub.Column("D", "Weight", "Source Data type=String", "Source Decimal separator=,", "Decimal separator=."));
             config.TagValueConnections.Add(Hub.Column("E", "Delivered", "Source Data type=Date", "Date format=dd/MM/yyyy"));
             config.TagValueConnections.Add(Hub.Column("B", "Code", "Store in notes=True", "Is primary key=True"));
+            config.TagValueConnections.Add(Hub.Column("G", "Ordered", "Source Data type=String", "Source Date format=dd.MM.yyyy", "Date format=yyyy-MM-dd"));
+            config.TagValueConnections.Add(Hub.Column("H", "Stamp", "Source Data type=Unix timestamp", "Date format=dd/MM/yyyy"));
             var readAt = DateTime.Now.ToString("dd/MM/yyyy HH") + ":00:00";
             hub.Send(config);
 
@@ -71,10 +82,10 @@ namespace SynExcel.Tests
             Assert.True(pump.NameIsKey);
             Assert.Equal("LIKE", pump.NameKeyOperator);
             Assert.Equal(new[] { "North", "Pump" }, pump.PackageURL);
-            Assert.Equal(new[] { "Price=12.50 USD", "Weight=3.5", "Delivered=01/03/2024", "Code=|P-1" },
-                pump.TagValues.Take(4).Select(tag => tag.Tag + "=" + tag.Value + (tag.Notes == null ? "" : "|" + tag.Notes)));
-            Assert.Equal("Last sync", pump.TagValues[4].Tag);
-            Assert.True((DateTime.Now - DateTime.ParseExact(pump.TagValues[4].Value, "dd/MM/yyyy HH:mm:ss", null)).TotalMinutes < 1);
+            Assert.Equal(new[] { "Price=12.50 USD", "Weight=3.5", "Delivered=01/03/2024", "Code=|P-1", "Ordered=2024-03-05", "Stamp=01/03/2024" },
+                pump.TagValues.Take(6).Select(tag => tag.Tag + "=" + tag.Value + (tag.Notes == null ? "" : "|" + tag.Notes)));
+            Assert.Equal("Last sync", pump.TagValues[6].Tag);
+            Assert.True((DateTime.Now - DateTime.ParseExact(pump.TagValues[6].Value, "dd/MM/yyyy HH:mm:ss", null)).TotalMinutes < 1);
             Assert.Equal(new[] { "Code" }, pump.TagValuesKey);
             Assert.Equal(new[] { "=" }, pump.TagValuesKeyOperator);
             Assert.Equal(new[] { "South", "Valve" }, elements[1].PackageURL);
@@ -93,20 +104,23 @@ namespace SynExcel.Tests
                 sheet.Cells["A1"].Value = "Name";
                 sheet.Cells["A2"].Value = "Gear";
                 sheet.Cells["A3"].Value = "Shaft";
+                package.Workbook.Worksheets.Add("Empty");
                 package.Save();
             }
+            var config = hub.Config(12, path, "Sheet name=Data", "Sync timestamp tag=Last sync");
+            config.AttributeConnections.Add(Hub.Column("A", "Name", "Element attribute=Name"));
+            hub.Send(config);
+
+            var elements = hub.Read(hub.cm.MQ_INTEGRATION_QUEUE_NAME, 2).Select(JsonConvert.DeserializeObject<Element>).ToList();
+            Assert.Equal(new[] { "Gear", "Shaft" }, elements.Select(element => element.Name));
+            Assert.Equal("Last sync", elements[0].TagValues.Single().Tag);
             using (var package = hub.em.OpenExcelFile(path))
             {
                 var data = hub.em.GetOneSheet(package, "Data");
                 Assert.Equal(new[] { "Gear", "Shaft" }, hub.em.GetContentFromAColumn(1, true, data));
                 Assert.Equal(new[] { "Name", "Gear", "Shaft" }, hub.em.GetContentFromAColumn(1, false, data));
+                Assert.Empty(hub.em.GetContentFromAColumn(1, true, hub.em.GetOneSheet(package, "Empty")));
             }
-            var config = hub.Config(12, path, "Sheet name=Data");
-            config.AttributeConnections.Add(Hub.Column("A", "Name", "Element attribute=Name"));
-            hub.Send(config);
-
-            var elements = hub.Read(hub.cm.MQ_INTEGRATION_QUEUE_NAME, 2).Select(JsonConvert.DeserializeObject<Element>);
-            Assert.Equal(new[] { "Gear", "Shaft" }, elements.Select(element => element.Name));
         }
 
         [Fact]
@@ -137,18 +151,23 @@ namespace SynExcel.Tests
             var noSeparator = hub.Config(34, hub.WriteFile("bars.csv", "Name|Code\nPump|P-1\n"));
             var notYet = hub.Config(35, csv, "Read file only after=" + DateTime.Now.AddHours(1).ToString("HH") + ":00");
             var notDue = hub.Config(36, csv, "Read file only after=00:00", "Last read at=" + DateTime.Now.ToString("dd/MM/yyyy HH") + ":00:00");
+            var notDueForDays = hub.Config(39, csv, "Read file only after=00:00", "Last read at=" + DateTime.Now.AddDays(-1).ToString("dd/MM/yyyy HH") + ":00:00",
+                "Synchronize every=2", "Synchronize units=Days");
             var due = hub.Config(37, csv, "Read file only after=00:00", "Last read at=" + DateTime.Now.AddHours(-1).ToString("dd/MM/yyyy HH") + ":00:00");
-            foreach (var config in new[] { emptyTag, repeatedLevel, repeatedAcross, noSeparator, notYet, notDue, due })
+            var neverRead = hub.Config(38, csv);
+            neverRead.TagValues["Last read at"] = null;
+            neverRead.TagValues["Sync timestamp tag"] = null;
+            foreach (var config in new[] { emptyTag, repeatedLevel, repeatedAcross, noSeparator, notYet, notDue, notDueForDays, due, neverRead })
             {
                 config.AttributeConnections.Add(Hub.Column("A", "Name", "Element attribute=Name"));
                 hub.Send(config);
             }
 
-            var lastRead = JsonConvert.DeserializeObject<SyncParameters>(hub.Read(hub.cm.MQ_SYNCPROXY_QUEUE_NAME, 1).Single());
-            Assert.Equal(37, lastRead.ObjectID);
-            Assert.Single(hub.Read(hub.cm.MQ_INTEGRATION_QUEUE_NAME, 1));
+            var lastRead = hub.Read(hub.cm.MQ_SYNCPROXY_QUEUE_NAME, 2).Select(JsonConvert.DeserializeObject<SyncParameters>);
+            Assert.Equal(new[] { 37, 38 }, lastRead.Select(message => message.ObjectID));
+            Assert.Null(JsonConvert.DeserializeObject<Element>(hub.Read(hub.cm.MQ_INTEGRATION_QUEUE_NAME, 2).Last()).TagValues);
             Thread.Sleep(300);
-            Assert.Equal(0u, hub.Waiting(hub.cm.MQ_INTEGRATION_QUEUE_NAME));
+            Assert.Equal(0u, hub.Waiting(hub.cm.MQ_INTEGRATION_QUEUE_NAME) + hub.Waiting(hub.cm.MQ_SYNCPROXY_QUEUE_NAME));
             Assert.Contains("No valid separators were found for the CSV file", Hub.TodaysLog().Substring(logged));
         }
     }

@@ -13,7 +13,18 @@ namespace SynExcel.Tests
         public void StartReadsTheShippedSettingsAndStopsAtTheLicenceWithoutAKey()
         {
             Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs"));
-            var cm = new ConfigManager();
+            var settings = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "syncexcel.config");
+            var shipped = File.ReadAllText(settings);
+            File.WriteAllText(settings, "NOT A SETTING\n" + shipped);
+            ConfigManager cm;
+            try
+            {
+                cm = new ConfigManager();
+            }
+            finally
+            {
+                File.WriteAllText(settings, shipped);
+            }
             Assert.Equal(new[] { "LOCAL", "guest", "guest", "/", "localhost", "5672", "DEBUG", "30", "5", "" },
                 new[] { cm.MQ_AUTH_TYPE, cm.MQ_USERNAME, cm.MQ_PASSWORD, cm.MQ_VIRTUALHOST, cm.MQ_HOSTNAME, cm.MQ_PORT, cm.LOGGER_LEVEL, cm.DELETE_OLDER_THAN_DAYS, cm.DELTA_TIMER_IN_MIN, cm.LICENSE });
             Assert.Empty(cm.EXCELFILES);
@@ -81,7 +92,7 @@ namespace SynExcel.Tests
             File.WriteAllText(exe, "");
             File.WriteAllText(Path.Combine(app, "SynExcel.pdb"), "");
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "syncexcel.config"), Path.Combine(app, "syncexcel.config"));
-            File.WriteAllText(Path.Combine(root, "syncexcel.config"), "MQ_HOSTNAME = hub.local\nOLD_KEY = 1\n");
+            File.WriteAllText(Path.Combine(root, "syncexcel.config"), "MQ_HOSTNAME = hub.local\n  # old comment\n   \nNOT A SETTING\nOLD_KEY = 1\n");
             File.WriteAllText(Path.Combine(root, "excelfiles.config"), "parts = /data/parts.csv\n");
 
             InstallUtil.InstallUtil.Run(new ProjectInstaller(), exe, false);

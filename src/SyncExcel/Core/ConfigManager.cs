@@ -90,7 +90,7 @@ namespace SyncExcel.Core
 
         private void ProcessLine(string line, bool select)
         {
-            if (!line.Equals("") && !line.StartsWith("#"))
+            if (line.Contains("=") && !line.StartsWith("#"))
             {
                 string[] stringSeparator = line.Split(new[] { '=' }, 2);
                 string leftPart = stringSeparator[0];
@@ -218,7 +218,7 @@ namespace SyncExcel.Core
 
             foreach (var line in oldConfigLines)
             {
-                if (!line.Equals("") && !line.StartsWith("#"))
+                if (line.Contains("=") && !line.Trim().StartsWith("#"))
                 {
                     string leftPart = null;
                     string rightPart = null;

@@ -31,7 +31,7 @@ namespace SyncExcel.Core
         public List<String> GetContentFromAColumn(int columna, Boolean isHeaders, ExcelWorksheet excelWorksheet)
         {
             cm.logger.Log("DEBUG", "Start GetContentFromAColumn");
-            var lastRow = excelWorksheet.Dimension.End.Row;
+            var lastRow = excelWorksheet.Dimension?.End.Row ?? 0;
             List<String> toSend = new List<string>();
 
             for (int row = isHeaders ? 2 : 1; row <= lastRow; row++){

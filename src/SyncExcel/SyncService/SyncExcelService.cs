@@ -140,9 +140,9 @@ namespace SyncExcel
         {
             cm.logger.Log("DEBUG", "start TimeExec", 0);
             var dt = DateTime.Now;
-            var sync = DateTime.Now;
-            if (cm.DELTA_TIMER_IN_MIN != null)
-                sync = new DateTime(sync.Year, sync.Month, sync.Day, sync.Hour, int.Parse(cm.DELTA_TIMER_IN_MIN), 10).AddHours(1);
+            var sync = dt.AddHours(1);
+            if (!string.IsNullOrEmpty(cm.DELTA_TIMER_IN_MIN))
+                sync = new DateTime(dt.Year, dt.Month, dt.Day, dt.Hour, int.Parse(cm.DELTA_TIMER_IN_MIN), 10).AddHours(1);
             else
                 cm.logger.Log("ERROR", "TimeExec: DELTA_TIMER_IN_MIN value is empty in .config file setup", 0);
 
