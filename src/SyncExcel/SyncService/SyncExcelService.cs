@@ -39,28 +39,28 @@ namespace SyncExcel
         {
             cm.logger.Log("INFO", "TimerMain:start", 0);
             timerConfigManager.Stop();
-            ConfigManager het = new ConfigManager();
+            ConfigManager newConfig = new ConfigManager();
             
             //refresh config variables
-            cm.MQ_AUTH_TYPE = het.MQ_AUTH_TYPE;
-            cm.MQ_USERNAME = het.MQ_USERNAME;
-            cm.MQ_PASSWORD = het.MQ_PASSWORD;
-            cm.MQ_VIRTUALHOST = het.MQ_VIRTUALHOST;
-            cm.MQ_HOSTNAME = het.MQ_HOSTNAME;
-            cm.MQ_PORT = het.MQ_PORT;
-            cm.MQ_EXCHANGE_NAME = het.MQ_EXCHANGE_NAME;
-            cm.MQ_INTEGRATION_QUEUE_NAME = het.MQ_INTEGRATION_QUEUE_NAME;
-            cm.MQ_SYNCPROXY_QUEUE_NAME = het.MQ_SYNCPROXY_QUEUE_NAME;
-            cm.MQ_SYNCEXCEL_QUEUE_NAME = het.MQ_SYNCEXCEL_QUEUE_NAME;
-            cm.MQ_LOGPULLER_QUEUE_NAME = het.MQ_LOGPULLER_QUEUE_NAME;
-            cm.MQ_INTEGRATION_ROUTING_KEY = het.MQ_INTEGRATION_ROUTING_KEY;
-            cm.MQ_SYNCPROXY_ROUTING_KEY = het.MQ_SYNCPROXY_ROUTING_KEY;
-            cm.MQ_SYNCEXCEL_ROUTING_KEY = het.MQ_SYNCEXCEL_ROUTING_KEY;
-            cm.MQ_LOGPULLER_ROUTING_KEY = het.MQ_LOGPULLER_ROUTING_KEY;
-            cm.DELETE_OLDER_THAN_DAYS = het.DELETE_OLDER_THAN_DAYS;
-            cm.LOGGER_LEVEL = het.LOGGER_LEVEL;
-            cm.DELTA_TIMER_IN_MIN = het.DELTA_TIMER_IN_MIN;
-            cm.LICENSE = het.LICENSE;
+            cm.MQ_AUTH_TYPE = newConfig.MQ_AUTH_TYPE;
+            cm.MQ_USERNAME = newConfig.MQ_USERNAME;
+            cm.MQ_PASSWORD = newConfig.MQ_PASSWORD;
+            cm.MQ_VIRTUALHOST = newConfig.MQ_VIRTUALHOST;
+            cm.MQ_HOSTNAME = newConfig.MQ_HOSTNAME;
+            cm.MQ_PORT = newConfig.MQ_PORT;
+            cm.MQ_EXCHANGE_NAME = newConfig.MQ_EXCHANGE_NAME;
+            cm.MQ_INTEGRATION_QUEUE_NAME = newConfig.MQ_INTEGRATION_QUEUE_NAME;
+            cm.MQ_SYNCPROXY_QUEUE_NAME = newConfig.MQ_SYNCPROXY_QUEUE_NAME;
+            cm.MQ_SYNCEXCEL_QUEUE_NAME = newConfig.MQ_SYNCEXCEL_QUEUE_NAME;
+            cm.MQ_LOGPULLER_QUEUE_NAME = newConfig.MQ_LOGPULLER_QUEUE_NAME;
+            cm.MQ_INTEGRATION_ROUTING_KEY = newConfig.MQ_INTEGRATION_ROUTING_KEY;
+            cm.MQ_SYNCPROXY_ROUTING_KEY = newConfig.MQ_SYNCPROXY_ROUTING_KEY;
+            cm.MQ_SYNCEXCEL_ROUTING_KEY = newConfig.MQ_SYNCEXCEL_ROUTING_KEY;
+            cm.MQ_LOGPULLER_ROUTING_KEY = newConfig.MQ_LOGPULLER_ROUTING_KEY;
+            cm.DELETE_OLDER_THAN_DAYS = newConfig.DELETE_OLDER_THAN_DAYS;
+            cm.LOGGER_LEVEL = newConfig.LOGGER_LEVEL;
+            cm.DELTA_TIMER_IN_MIN = newConfig.DELTA_TIMER_IN_MIN;
+            cm.LICENSE = newConfig.LICENSE;
 
             timerConfigManager.Start();
         }
