@@ -170,7 +170,7 @@ namespace SyncExcel.Core
             List<string> tempHierarchy = null;
             bool isAttribHierarchyRepeat = false;
             bool haveAttribHierarchy = HaveHearchyValues(attributesConfig);
-            bool haveTagHierarchy = HaveHearchyValues(tagValuesConfig); ;
+            bool haveTagHierarchy = HaveHearchyValues(tagValuesConfig);
 
             if (haveAttribHierarchy)
             {
@@ -404,7 +404,7 @@ namespace SyncExcel.Core
             Element elemento = new Element();
             try
             {
-                string syncTimeStampTagValue = modelSyncConfig.TagValues["Sync timestamp tag"]; ;
+                string syncTimeStampTagValue = modelSyncConfig.TagValues["Sync timestamp tag"];
                 elemento.Type = modelSyncConfig.TagValues["Object Type"];
                 elemento.Stereotype = (string.IsNullOrEmpty(modelSyncConfig.TagValues["Stereotype"])) ? null : modelSyncConfig.TagValues["Stereotype"];
                 elemento.PackageGUID = modelSyncConfig.TagValues["Main package"];
