@@ -51,8 +51,8 @@ namespace SyncExcel.Core
                 var body = msj.Body.ToArray();
                 var message = Encoding.UTF8.GetString(body);
                 DateTime tempTime = DateTime.Now;
-                DateTime StareDate = new DateTime(tempTime.Year, tempTime.Month, tempTime.Day, tempTime.Hour, 0, 0);
-                string newDateFormat = StareDate.ToString(cm.DEFAULT_TIMESTAMP_FORMAT);
+                DateTime startDate = new DateTime(tempTime.Year, tempTime.Month, tempTime.Day, tempTime.Hour, 0, 0);
+                string newDateFormat = startDate.ToString(cm.DEFAULT_TIMESTAMP_FORMAT);
                 try
                 {
                     if (message.Contains("\"MessageType\":1"))
